@@ -421,7 +421,7 @@ namespace OtpAsm
 				_tpid = value;
 
 				// Update local flag
-				_noMultipleTokens = _tpid.Count <= 1;
+				_noMultipleTokens = _tpid.Count == 1;
 
 				// Notify changes
 				OnPropertyChanged("TokenPreview");
@@ -580,8 +580,7 @@ namespace OtpAsm
 			{
 				// Default to no password protection..
 				IsPasswordProtected = false;
-				// The empty collection clears the selector and marks the file as holding at most
-				// one token.
+				// The empty collection clears the selector and lets the password box refresh it.
 				TokenPreview = new TokenPreviewInfoData();
 			}
 		}
