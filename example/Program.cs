@@ -15,7 +15,7 @@ namespace OtpAsm.Example
 
 			// The host's own pages, which the page links to and hands new tokens to
 			foreach (string id in new string[] { "StartPage", "Identity", "Applications", "Settings", "Help", "OtpManage" })
-				ds.AddPage(new HostPage(id, id));
+				ds.AddPage(new HostPage(id));
 
 			// Create and register the page, then activate it
 			OtpImport page = new OtpImport();

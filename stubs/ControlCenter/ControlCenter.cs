@@ -32,16 +32,14 @@ namespace ControlCenter
 		bool IsAvailable();
 	}
 
-	// Stand-in for one of the host's own pages: only its id and name count
+	// Stand-in for one of the host's own pages: only its id counts, and it is its name too
 	public class HostPage : IPage
 	{
 		private string _id;
-		private string _name;
 
-		public HostPage(string id, string name)
+		public HostPage(string id)
 		{
 			_id = id;
-			_name = name;
 		}
 
 		public void LinkFired(Byte number)
@@ -54,11 +52,11 @@ namespace ControlCenter
 		}
 		public string GetName()
 		{
-			return _name;
+			return _id;
 		}
 		public string GetDescription()
 		{
-			return _name;
+			return _id;
 		}
 		public Array GetLinks()
 		{
