@@ -510,9 +510,9 @@ namespace OtpAsm
 			base.OnPreviewTextInput(e);
 
 			// Just fire this event if the box only gets digits..
-			char c = Convert.ToChar(e.Text);
-			if (!Char.IsDigit(c))
-				e.Handled = true;
+			foreach (char c in e.Text)
+				if (!Char.IsDigit(c))
+					e.Handled = true;
 		}
 
 		// Populate install modules when the page activates
