@@ -28,7 +28,7 @@ namespace OtpAsm
 		private bool _passwordProtected;
 
 		// Behind selector for the Multiple tokens (selector only shows if there are more than 1 tokens)
-		private bool _noMultipleTokens;
+		private bool _singleToken;
 
 		// Token preview data
 		private TokenPreviewInfoData _tpid;
@@ -421,7 +421,7 @@ namespace OtpAsm
 				_tpid = value;
 
 				// Update local flag
-				_noMultipleTokens = _tpid.Count == 1;
+				_singleToken = _tpid.Count == 1;
 
 				// Notify changes
 				OnPropertyChanged("TokenPreview");
@@ -521,7 +521,7 @@ namespace OtpAsm
 			// Clean out some fields..
 			_passwordProtected = false;
 			_tpid = new TokenPreviewInfoData();
-			_noMultipleTokens = false;
+			_singleToken = false;
 
 			// Cached info data..
 			_mid = moduleSelector.ItemsSource as ModuleInfoData;
@@ -589,7 +589,7 @@ namespace OtpAsm
 		private void OnPasswordChanged(object sender, RoutedEventArgs e)
 		{
 			// Do we really need another preview..?
-			if (!AreMultipleTokens && !_noMultipleTokens)
+			if (!AreMultipleTokens && !_singleToken)
 			{
 				RefreshTokenPreview(rsaFile.Text, rsaFilePassword.Password);
 			}
