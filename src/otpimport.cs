@@ -241,8 +241,7 @@ namespace OtpAsm
 		}
 		public Array GetLinks()
 		{
-			string[] a = new string[10];
-			return a;
+			return new string[10];
 		}
 		public BitmapSource GetIcon()
 		{
@@ -478,8 +477,7 @@ namespace OtpAsm
 			try
 			{
 				// Generate very simple seed
-				OathHelper oh = new OathHelper();
-				oathSecret.Text = oh.GenerateSeed();
+				oathSecret.Text = new OathHelper().GenerateSeed();
 			}
 			catch (Exception ex)
 			{
