@@ -620,7 +620,7 @@ namespace OtpAsm
 		private void RefreshTokenPreview(string fileName, string filePassword)
 		{
 			// Assemble data array..
-			TokenPreviewInfoData tpi = new TokenPreviewInfoData();
+			TokenPreviewInfoData tpid = new TokenPreviewInfoData();
 			// Any failure, including a wrong password or a null _selectedModuleInfo, leaves the
 			// preview empty, which hides the token selector.
 			try
@@ -631,7 +631,7 @@ namespace OtpAsm
 
 				// Add each serial to the list..
 				foreach (SdtidTokenInfo snr in snrs)
-					tpi.Add(new TokenPreviewInfo(snr.mSerialNr,snr.mUserName,_selectedModuleInfo.Icon16));
+					tpid.Add(new TokenPreviewInfo(snr.mSerialNr,snr.mUserName,_selectedModuleInfo.Icon16));
 			}
 			catch (Exception)
 			{
@@ -639,7 +639,7 @@ namespace OtpAsm
 			}
 
 			// Make sure we store the DisplayEntity..
-			TokenPreview = tpi;
+			TokenPreview = tpid;
 		}
 	}
 
